@@ -95,18 +95,8 @@ namespace OceanoDrop.Desktop {
                 StandardErrorEncoding = Utf8
             };
 
-            var configuration =
-                Environment.GetEnvironmentVariable("OCEANODROP_DESKTOP_CONFIG");
-            if (string.IsNullOrWhiteSpace(configuration)) {
-                configuration = Path.Combine(
-                    Environment.GetFolderPath(
-                        Environment.SpecialFolder.LocalApplicationData),
-                    "OceanoDrop",
-                    "Desktop"
-                );
-            }
             start.EnvironmentVariables["XDG_CONFIG_HOME"] =
-                Path.GetFullPath(configuration);
+                Path.GetFullPath(ConfigurationFolder());
 
             lock (gate) {
                 if (disposed) {
@@ -157,6 +147,24 @@ namespace OceanoDrop.Desktop {
                     throw;
                 }
             }
+        }
+
+        /// <summary>
+        /// OCEANODROP_DESKTOP_CONFIG when set, else LocalApplicationData\OceanoDrop\Desktop. The
+        /// program keeps its settings there too.
+        /// </summary>
+        internal static string ConfigurationFolder() {
+            var configuration =
+                Environment.GetEnvironmentVariable("OCEANODROP_DESKTOP_CONFIG");
+            if (string.IsNullOrWhiteSpace(configuration)) {
+                configuration = Path.Combine(
+                    Environment.GetFolderPath(
+                        Environment.SpecialFolder.LocalApplicationData),
+                    "OceanoDrop",
+                    "Desktop"
+                );
+            }
+            return configuration;
         }
 
         /// <summary>

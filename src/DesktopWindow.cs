@@ -227,9 +227,9 @@ namespace OceanoDrop.Desktop {
         }
 
         void ShowOffer(Dictionary<string, object> message) {
-            offerId = Text(message, "id");
             // An offer without an id is ignored, and any offer already shown stays.
-            if (string.IsNullOrEmpty(offerId)) return;
+            if (Text(message, "id").Length == 0) return;
+            offerId = Text(message, "id");
             // A new offer replaces the files of the previous one.
             inbox.Clear();
             foreach (Dictionary<string, object> file in List(message, "files")) inbox.Add(new Row { Name = Text(file, "name"), Detail = FileSize(Number(file, "size")) });

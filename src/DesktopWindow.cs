@@ -63,8 +63,7 @@ namespace OceanoDrop.Desktop {
             Find<ListBox>("ActivityItems").ItemsSource = activity;
             Find<ListBox>("DeviceItems").SelectionChanged += delegate { UpdateActions(); };
             foreach (string page in pages) {
-                string selected = page;
-                OnClick("Nav" + page, delegate { Navigate(selected); });
+                OnClick("Nav" + page, delegate { Navigate(page); });
             }
             OnClick("AddFilesButton", ChooseFiles);
             OnClick("ClearFilesButton", delegate { queue.Clear(); UpdateActions(); });
